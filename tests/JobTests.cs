@@ -115,7 +115,7 @@ namespace SelnoTec.Tests
             ui.Set("allowWriteCheck", true);
             ui.Post(() => ui.Get<Button>("executeButton").PerformClick());
             ui.Answer("Yes");
-            ui.WaitStatus("Modbus 响应正确");
+            Assert.True(FormDriver.WaitFor(() => ui.On(() => ui.Get<int>("succeeded")) == 2), ui.Status);
             Assert.Equal(new ushort[] { 7, 8 }, new[] { bank.GetRegister(0, false), bank.GetRegister(1, false) });
         }
 
@@ -264,6 +264,7 @@ namespace SelnoTec.Tests
                 using FormDriver ui = new FormDriver();
                 ui.Set("rawTcpPortValue", 15022);
                 ui.Click("tcpTab", "rawTcpStartButton");
+                Assert.True(FormDriver.WaitFor(() => listener.Pending()));
                 using TcpClient peer = listener.AcceptTcpClient();
                 Assert.True(FormDriver.WaitFor(() => ui.Text("rawTcpStartButton") == "停止"));
                 ui.Set("rawTcpSendText", "hello");
@@ -312,7 +313,7 @@ namespace SelnoTec.Tests
             ui.Answer("Save");
             try
             {
-                Assert.Equal("当前页记录已保存：" + path, ui.Status);
+                ui.WaitStatus("当前页记录已保存：" + path);
                 Assert.Equal(Encoding.UTF8.GetBytes("12:00:00.000  TX  D6 D0    | 中"), File.ReadAllBytes(path));
             }
             finally { File.Delete(path); }
