@@ -96,18 +96,22 @@ namespace SelnoTec.Tests
             Assert.Contains("SER TX 5 B", ui.On(() => ui.Get<ToolStripStatusLabel>("counterText").Text));
         }
 
-        [Fact]
-        public void ModbusRtuClient_ReadsAndConfirmedWrite()
+        [Theory]
+        [InlineData(0, "TX  01 03 00 00 00 02 C4 0B")]
+        [InlineData(1, "TX  3A 30 31 30 33 30 30 30 30 30 30 30 32 46 41 0D 0A")]
+        public void ModbusSerialClient_ReadsAndConfirmedWrite(int transport, string sent)
         {
             ModbusDataStore bank = new ModbusDataStore();
             bank.SetRegister(0, 1234, false);
-            using SerialSession device = Device(false, bank);
+            using SerialSession device = Device(transport == 1, bank);
             using FormDriver ui = new FormDriver();
             ui.OpenPort(FormEnd, "Even");
+            ui.Set("protocolList", transport);
             ui.Set("quantityValue", 2);
             ui.Click("modbusTab", "executeButton");
             ui.WaitStatus("Modbus 响应正确");
             Assert.Equal(new[] { "1234", "0" }, ui.Column("results", 2));
+            Assert.Contains(sent, ui.Text("modbusLog"));
 
             ui.Set("functionList", 5);
             ui.Set("valuesText", "7,8");
@@ -136,22 +140,6 @@ namespace SelnoTec.Tests
             byte[] reply = ModbusRtu.WithCrc(new byte[] { 1, 0x83, 2 });
             peer.Write(reply, 0, reply.Length);
             ui.WaitStatus("Modbus 失败：Device exception 0x02: Illegal data address");
-        }
-
-        [Fact]
-        public void ModbusAsciiClient_Reads()
-        {
-            ModbusDataStore bank = new ModbusDataStore();
-            bank.SetRegister(0, 1234, false);
-            using SerialSession device = Device(true, bank);
-            using FormDriver ui = new FormDriver();
-            ui.OpenPort(FormEnd, "Even");
-            ui.Set("protocolList", 1);
-            ui.Set("quantityValue", 2);
-            ui.Click("modbusTab", "executeButton");
-            ui.WaitStatus("Modbus 响应正确");
-            Assert.Equal(new[] { "1234", "0" }, ui.Column("results", 2));
-            Assert.Contains("TX  3A 30 31 30 33", ui.Text("modbusLog"));
         }
 
         [Fact]
