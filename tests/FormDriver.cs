@@ -19,9 +19,8 @@ namespace SelnoTec.Tests
 
         static Control StartUiThread()
         {
-            // settings.ini goes to a folder of the tests' own, with the welcome dialog off.
+            // settings.ini goes to a folder of the tests' own; each driver writes the welcome choice it needs.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "communication-assistant-tests"));
-            WelcomeSettings.TrySave(true);
             Control control = null;
             ManualResetEvent ready = new ManualResetEvent(false);
             Thread thread = new Thread(() => { control = new Control(); control.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
@@ -45,7 +44,7 @@ namespace SelnoTec.Tests
         public string Text(string field) { return On(() => Get<Control>(field).Text); }
 
         public void Tab(string tab) { Do(() => Get<TabControl>("tabs").SelectedTab = Get<TabPage>(tab)); }
-        public void Click(string tab, string button) { Do(() => { Get<TabControl>("tabs").SelectedTab = Get<TabPage>(tab); Get<Button>(button).PerformClick(); }); }
+        public void Click(string tab, string button) { Tab(tab); Do(() => Get<Button>(button).PerformClick()); }
         public void Set(string field, object value)
         {
             Do(() =>
