@@ -152,8 +152,9 @@ namespace SelnoTec
             PictureBox logo = new PictureBox { Dock = DockStyle.Left, Width = 145, SizeMode = PictureBoxSizeMode.Zoom, Margin = new Padding(0) };
             using (Stream logoStream = typeof(MainForm).Assembly.GetManifestResourceStream("IxnebexLogo.jpg"))
             {
-                // A missing logo resource leaves the picture box empty instead of failing.
-                if (logoStream != null) logo.Image = new Bitmap(logoStream);
+                // A missing logo resource leaves the picture box empty instead of failing. The image is
+                // copied, so it no longer needs the stream once the stream is closed.
+                if (logoStream != null) using (Bitmap source = new Bitmap(logoStream)) logo.Image = new Bitmap(source);
             }
             brand.Controls.Add(logo);
             connectionState = new Label { Text = T("● 未连接", "● Disconnected"), Dock = DockStyle.Right, Width = 112, Height = 44, TextAlign = ContentAlignment.MiddleRight, ForeColor = SoftInk };
@@ -1080,6 +1081,7 @@ namespace SelnoTec
                 // client or server, is written to the client log.
                 if (ReferenceEquals(sender, tcpModbusServer)) AppendLine(serverLog, line);
                 history.AppendLine(line);
+                if (history.Length > 3000000) history.Remove(0, 500000);
                 UpdateCounters();
             });
         }
@@ -1093,6 +1095,7 @@ namespace SelnoTec
                 if (showTextCheck.Checked) line += "    | " + EscapeDecodedText(SelectedEncoding().GetString(e.Bytes));
                 AppendLine(rawTcpLog, line);
                 history.AppendLine(line);
+                if (history.Length > 3000000) history.Remove(0, 500000);
                 UpdateCounters();
             });
         }

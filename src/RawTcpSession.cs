@@ -80,6 +80,8 @@ public sealed class RawTcpSession : IDisposable
     private void ReceiveLoop()
     {
         TcpClient current; lock (gate) current = client;
+        // Stop may already have cleared the field; then there is nothing to read.
+        if (current == null) return;
         try
         {
             NetworkStream stream = current.GetStream();

@@ -103,9 +103,9 @@ namespace SelnoTec
             logo.Size = new Size(195, 55);
             logo.SizeMode = PictureBoxSizeMode.Zoom;
             Stream logoStream = typeof(WelcomeDialog).Assembly.GetManifestResourceStream("IxnebexLogo.jpg");
-            // The bitmap is built while the stream is open. A missing resource leaves the logo
-            // empty.
-            try { if (logoStream != null) logo.Image = new Bitmap(logoStream); }
+            // The bitmap is copied while the stream is open, so the copy outlives it. A missing
+            // resource leaves the logo empty.
+            try { if (logoStream != null) using (Bitmap source = new Bitmap(logoStream)) logo.Image = new Bitmap(source); }
             finally { if (logoStream != null) logoStream.Dispose(); }
             logo.AccessibleName = T("元亨利业标志", "Ixnebex logo");
             Controls.Add(logo);

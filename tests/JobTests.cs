@@ -262,6 +262,13 @@ namespace SelnoTec.Tests
                 Assert.True(FormDriver.WaitFor(() => ui.Text("rawTcpLog").Contains("TCP RX  68 69    | hi")));
                 ui.Click("tcpTab", "rawTcpStartButton");
                 Assert.Equal("连接", ui.Text("rawTcpStartButton"));
+                // A stop straight after a connect: the new receive thread must end quietly.
+                int failures = 0; UnhandledExceptionEventHandler count = (o, e) => failures++;
+                AppDomain.CurrentDomain.UnhandledException += count;
+                using RawTcpSession quick = new RawTcpSession();
+                for (int i = 0; i < 10; i++) { quick.StartClient("127.0.0.1", 15022, 3000); quick.Stop(); listener.AcceptTcpClient().Close(); }
+                Assert.False(FormDriver.WaitFor(() => failures > 0, 500));
+                AppDomain.CurrentDomain.UnhandledException -= count;
             }
             finally { listener.Stop(); }
         }
