@@ -146,7 +146,7 @@ namespace SelnoTec
         }
 
         static int Word(byte[] frame,int offset){ return (frame[offset]<<8)|frame[offset+1]; }
-        static void PutWord(System.Collections.Generic.List<byte> bytes,int value)
+        static void PutWord(List<byte> bytes,int value)
         {
             bytes.Add((byte)(value>>8));bytes.Add((byte)value);
         }
@@ -232,11 +232,11 @@ namespace SelnoTec
 
     public static class TcpWire
     {
-        public static System.Net.Sockets.TcpClient Connect(string host,int port,int timeout)
+        public static TcpClient Connect(string host,int port,int timeout)
         {
             if(string.IsNullOrWhiteSpace(host))throw new ArgumentException("Host is required.");
             if(port<1||port>65535)throw new ArgumentOutOfRangeException("port");
-            System.Net.Sockets.TcpClient tcp=new System.Net.Sockets.TcpClient();
+            TcpClient tcp=new TcpClient();
             try{
                 // Connect is done with BeginConnect and a wait so it can be abandoned after
                 // timeout milliseconds.
@@ -268,7 +268,7 @@ namespace SelnoTec
         public static System.Net.IPAddress BindAddress(string text)
         {
             System.Net.IPAddress address;
-            if(!System.Net.IPAddress.TryParse(text,out address)||address.AddressFamily!=System.Net.Sockets.AddressFamily.InterNetwork)
+            if(!System.Net.IPAddress.TryParse(text,out address)||address.AddressFamily!=AddressFamily.InterNetwork)
                 throw new FormatException("Bind address must be an IPv4 address, e.g. 127.0.0.1 or 0.0.0.0.");
             return address;
         }
@@ -277,7 +277,7 @@ namespace SelnoTec
     public sealed class ModbusTcpClientTransport
     {
         int nextTransaction;
-        public event System.EventHandler<SerialTrafficEventArgs> Traffic;
+        public event EventHandler<SerialTrafficEventArgs> Traffic;
 
         public ModbusResult Transact(string host,int port,ModbusRequest request,int timeout)
         {
@@ -287,9 +287,9 @@ namespace SelnoTec
             // threads.
             ushort id=unchecked((ushort)Interlocked.Increment(ref nextTransaction));
             // Each call opens a fresh connection for a single request and reply.
-            using(System.Net.Sockets.TcpClient tcp=TcpWire.Connect(host,port,timeout))
+            using(TcpClient tcp=TcpWire.Connect(host,port,timeout))
             {
-                System.Net.Sockets.NetworkStream stream=tcp.GetStream();
+                NetworkStream stream=tcp.GetStream();
                 stream.ReadTimeout=stream.WriteTimeout=timeout;
                 byte[] tx=ModbusWire.ToTcp(request.Frame,id);
                 stream.Write(tx,0,tx.Length);Emit(true,tx);
@@ -311,7 +311,7 @@ namespace SelnoTec
         {
             // The handler is copied first so an unsubscribe on another thread between the check
             // and the call cannot leave it null.
-            System.EventHandler<SerialTrafficEventArgs> handler=Traffic;
+            EventHandler<SerialTrafficEventArgs> handler=Traffic;
             if(handler!=null)handler(this,new SerialTrafficEventArgs(tx,data));
         }
     }
