@@ -9,17 +9,17 @@ namespace SelnoTec
     {
         /// <summary>
         /// Computes the Modbus CRC-16 over the first count bytes: seed 0xFFFF, reflected polynomial
-        /// 0xA001 (40961), least significant bit first.
+        /// 0xA001, least significant bit first.
         /// </summary>
         public static ushort Crc(byte[] bytes,int count)
         {
             // A null array is reported as an out-of-range count here, not as a null argument.
             if(bytes==null||count<0||count>bytes.Length)throw new ArgumentOutOfRangeException("count");
-            ushort crc=65535;
+            ushort crc=0xFFFF;
             for(int i=0;i<count;i++)
             {
                 crc^=bytes[i];
-                for(int j=0;j<8;j++)crc=(ushort)((crc&1)!=0?(crc>>1)^40961:crc>>1);
+                for(int j=0;j<8;j++)crc=(ushort)((crc&1)!=0?(crc>>1)^0xA001:crc>>1);
             }
             return crc;
         }
