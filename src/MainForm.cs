@@ -160,7 +160,7 @@ namespace SelnoTec
             Panel actionPanel = new Panel { Dock = DockStyle.Right, Width = 190 };
             brand.Controls.Add(actionPanel);
             actionPanel.Controls.Add(connectionState);
-            aboutButton = Button(T("关于", "About"), 70, Color.FromArgb(71, 85, 105));
+            aboutButton = Button(T("关于", "About"), 70, SoftInk);
             aboutButton.Location = new Point(5, 7);
             aboutButton.Click += delegate { ShowWelcomeDialog(); };
             actionPanel.Controls.Add(aboutButton);
@@ -178,7 +178,7 @@ namespace SelnoTec
 
             row1.Controls.Add(Label(T("串口", "Port"), 36));
             portList = Combo(95); row1.Controls.Add(portList);
-            refreshButton = Button(T("刷新", "Refresh"), 65, Color.FromArgb(71, 85, 105)); refreshButton.Click += delegate { RefreshPorts(); }; row1.Controls.Add(refreshButton);
+            refreshButton = Button(T("刷新", "Refresh"), 65, SoftInk); refreshButton.Click += delegate { RefreshPorts(); }; row1.Controls.Add(refreshButton);
             row1.Controls.Add(Label(T("波特率", "Baud"), 49));
             baudList = Combo(75);
             baudList.Items.AddRange(new object[] { "1200", "2400", "4800", "9600", "19200", "38400", "57600", "115200", "230400" });
@@ -408,7 +408,7 @@ namespace SelnoTec
             connectionState.Text = open ? T("● 已连接", "● Connected") : T("● 未连接", "● Disconnected");
             connectionState.ForeColor = open ? Green : SoftInk;
             openButton.Text = open ? T("关闭串口", "Close port") : T("打开串口", "Open port");
-            openButton.BackColor = open ? Color.FromArgb(71, 85, 105) : Green;
+            openButton.BackColor = open ? SoftInk : Green;
             portList.Enabled = baudList.Enabled = bitsList.Enabled = parityList.Enabled = stopList.Enabled = rtsCheck.Enabled = refreshButton.Enabled = !open;
             // While the serial test server owns the port, raw sends are blocked so they cannot
             // interleave with server replies.
