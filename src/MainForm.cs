@@ -967,14 +967,14 @@ namespace SelnoTec
                 // unchanged rather than partly applied.
                 for (int row = 0; row < count; row++)
                 {
-                    DataGridViewRow r = bankGrid.Rows[row];
-                    string c0 = Convert.ToString(r.Cells[1].Value), c1 = Convert.ToString(r.Cells[2].Value);
-                    if ((c0 != "0" && c0 != "1") || (c1 != "0" && c1 != "1")) throw new FormatException(T("线圈/离散输入只能填 0 或 1，行 ", "Bits must be 0 or 1, row ") + (row + 1));
-                    coils[row] = c0 == "1"; discrete[row] = c1 == "1";
+                    DataGridViewRow gridRow = bankGrid.Rows[row];
+                    string coilText = Convert.ToString(gridRow.Cells[1].Value), discreteText = Convert.ToString(gridRow.Cells[2].Value);
+                    if ((coilText != "0" && coilText != "1") || (discreteText != "0" && discreteText != "1")) throw new FormatException(T("线圈/离散输入只能填 0 或 1，行 ", "Bits must be 0 or 1, row ") + (row + 1));
+                    coils[row] = coilText == "1"; discrete[row] = discreteText == "1";
                     // ushort.Parse rejects an empty cell, a negative value, or a value over 65535,
                     // and this aborts the whole apply.
-                    holding[row] = ushort.Parse(Convert.ToString(r.Cells[3].Value), CultureInfo.InvariantCulture);
-                    input[row] = ushort.Parse(Convert.ToString(r.Cells[4].Value), CultureInfo.InvariantCulture);
+                    holding[row] = ushort.Parse(Convert.ToString(gridRow.Cells[3].Value), CultureInfo.InvariantCulture);
+                    input[row] = ushort.Parse(Convert.ToString(gridRow.Cells[4].Value), CultureInfo.InvariantCulture);
                 }
                 // The start value is read at apply time. If it was changed without refreshing the
                 // map, the grid values land at the new addresses.
